@@ -59,7 +59,7 @@ public sealed class Downloader : IDisposable
             var length = response.Content.Headers.ContentLength;
             if (length is > 0 and var declared && declared > maxBytes)
                 throw new InstallerException("다운로드 목록이 너무 큽니다.", ExitCode.TimeBudgetExceeded);
-            await using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+            using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
             using var buffer = new MemoryStream();
             var chunk = new byte[80 * 1024];
             int read;
@@ -151,8 +151,8 @@ public sealed class Downloader : IDisposable
         else
             throw new HttpRequestException($"HTTP {(int)response.StatusCode}");
 
-        await using var input = await response.Content.ReadAsStreamAsync(idle.Token).ConfigureAwait(false);
-        await using var output = new FileStream(destination, mode, FileAccess.Write, FileShare.None, 1024 * 1024);
+        using var input = await response.Content.ReadAsStreamAsync(idle.Token).ConfigureAwait(false);
+        using var output = new FileStream(destination, mode, FileAccess.Write, FileShare.None, 1024 * 1024);
         var buffer = new byte[1024 * 1024];
         while (true)
         {

@@ -88,7 +88,7 @@ public sealed class InstallEngine
 
     // ---------------------------------------------------------------- 설치
 
-    public async Task<InstallResult> InstallAsync(CancellationToken ct)
+    public async Task<InstallResult> InstallAsync(CancellationToken ct = default)
     {
         // A root that is a file, a reparse point, or a non-empty folder without a marker stops the
         // run before anything is downloaded or written.

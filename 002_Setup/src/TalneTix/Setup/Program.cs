@@ -37,7 +37,7 @@ internal static class Program
             // checked here, not /quiet.
             if (args.Any(a => a.Equals("--quiet", StringComparison.OrdinalIgnoreCase)))
             {
-                AttachConsole(-1);
+                try { AttachConsole(-1); } catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { }
                 Console.Error.WriteLine(ex.Message);
             }
             else
@@ -59,7 +59,7 @@ internal static class Program
         // In quiet mode help takes precedence over uninstall, and uninstall over install.
         if (command.Quiet)
         {
-            AttachConsole(-1);
+            try { AttachConsole(-1); } catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { }
             if (command.Help)
             {
                 Console.Out.WriteLine(SetupCommandLine.Usage);
@@ -220,38 +220,6 @@ internal static class Program
             WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
             WorkingDirectory = Path.GetTempPath(),
         });
-    }
-}
-
-/// <summary>
-/// 진행 보고를 호출한 바로 그 자리에서 기록한다(동기). 비동기 보고는 기록 순서가 바뀐다.
-/// 같은 퍼센트는 한 번만 남긴다.
-/// </summary>
-internal sealed class SyncProgress : IProgress<InstallProgress>
-{
-    private readonly Action<InstallProgress> _handler;
-    /// <summary>
-    /// Holds the last reported percent as text; it starts empty, so the first report always passes.
-    /// </summary>
-    private string _last;
-
-    public SyncProgress(Action<InstallProgress> handler)
-    {
-        _handler = handler;
-        _last = "";
-    }
-
-    public void Report(InstallProgress value)
-    {
-        // 바이트까지 보고하면 쓰기마다 줄이 생겨 로그가 커진다. 퍼센트 단위로만 남긴다.
-        var key = ((int)(value.Fraction * 100)).ToString(CultureInfo.InvariantCulture);
-        // Truncation groups fractions by whole percent: 0.451 and 0.459 both give key 45, so the
-        // second is dropped, while 0.465 gives 46 and is passed on.
-        if (key == _last) return;
-        _last = key;
-        // The handler runs on the caller's thread before Report returns, which keeps log lines in
-        // call order.
-        _handler(value);
     }
 }
 
