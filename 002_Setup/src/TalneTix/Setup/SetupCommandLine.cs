@@ -80,8 +80,8 @@ internal sealed class SetupCommandLine
             o.PayloadBase = new Uri(payload);
 
         // The running installer's own path is recorded for the self copy; --no-self-copy clears
-        // it.
-        o.SelfExePath = Environment.ProcessPath;
+        // it. The assembly's file is used because under Mono the process is the runtime.
+        o.SelfExePath = typeof(SetupCommandLine).Assembly.Location;
 
         for (var i = 0; i < args.Length; i++)
         {
