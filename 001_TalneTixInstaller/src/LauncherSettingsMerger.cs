@@ -3,7 +3,7 @@
  * points the launcher at the installed client, and undoes exactly those changes later. The file is
  * plain JSON; keys it does not know are kept as they are:
  *   { "servers": [ { "name": "...", "address": "..." } ], "selectedServer": "...", "clientFolder": "..." }
- * Every rewrite of an existing file first keeps its previous content as "<file>.<yyyyMMddHHmmss>.bak".
+ * Every change to an existing file first keeps its previous content as "<file>.<yyyyMMddHHmmss>.bak".
  */
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -49,7 +49,6 @@ public static class LauncherSettingsMerger
                 return record;
             }
             settings = existing;
-            record.BackupPath = Backup(record.Path, now);
         }
 
         if (settings[Servers] is not JsonArray servers)
@@ -69,6 +68,11 @@ public static class LauncherSettingsMerger
             settings[ClientFolder] = clientDir;
             record.SetClientFolder = true;
         }
+        // A file that already says all of this, as on a repair, is left untouched.
+        if (!(record.AddedServer || record.SetSelectedServer || record.SetClientFolder))
+            return record;
+        if (record.FileExistedBefore)
+            record.BackupPath = Backup(record.Path, now);
         Save(record.Path, settings);
         return record;
     }
