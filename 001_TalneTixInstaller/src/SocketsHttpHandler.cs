@@ -1,4 +1,5 @@
 #if NETFRAMEWORK
+// net48 stand-in for SocketsHttpHandler (see the README).
 namespace TalneTix.Installer;
 
 /// <summary>
