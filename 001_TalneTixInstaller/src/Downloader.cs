@@ -85,6 +85,10 @@ public sealed class Downloader : IDisposable
         string expectedSha256, Action<long>? progress, CancellationToken ct)
     {
         var url = new Uri(_base, Uri.EscapeDataString(name));
+        // 크기만 맞고 내용이 다른 기존 파일은 지우고 처음부터 다시 받는다.
+        if (File.Exists(destination) && new FileInfo(destination).Length == expectedSize &&
+            !string.Equals(ManifestHash(destination), expectedSha256, StringComparison.OrdinalIgnoreCase))
+            File.Delete(destination);
         Exception? last = null;
         for (var attempt = 1; attempt <= MaxAttempts; attempt++)
         {

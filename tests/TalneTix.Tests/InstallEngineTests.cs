@@ -125,6 +125,22 @@ public class InstallEngineTests
     }
 
     [Fact]
+    public async Task Download_LeftoverOfRightSizeButWrongContent_IsFetchedAgain()
+    {
+        using var payload = new TestPayload();
+        var chunk = File.ReadAllBytes(Path.Combine(payload.Dir, "launcher.zip"));
+        var destination = Path.Combine(payload.Dir, "left", "launcher.zip");
+        Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+        File.WriteAllBytes(destination, new byte[chunk.Length]);
+
+        using (var downloader = new Downloader(payload.Base))
+            await downloader.DownloadVerifiedAsync("launcher.zip", destination, chunk.Length,
+                PayloadManifest.Sha256Hex(chunk), null, CancellationToken.None);
+
+        Assert.Equal(chunk, File.ReadAllBytes(destination));
+    }
+
+    [Fact]
     public async Task Install_RefusesRootsAndSpace_BeforeDownloadingChunks()
     {
         using var payload = new TestPayload();
