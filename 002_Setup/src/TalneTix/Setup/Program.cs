@@ -49,6 +49,11 @@ internal static class Program
             return ex.ExitCode;
         }
 
+        // A quiet run joins the parent console before anything is written, because the first use
+        // of Console.Out fixes where it writes.
+        if (command.Quiet)
+            try { AttachConsole(-1); } catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { }
+
         // The log is opened before any mode is chosen, so every run, help included, gets its start
         // line; without --log it goes to the user's temp folder.
         var log = new SetupLog(command.LogPath ?? Path.Combine(Path.GetTempPath(),
@@ -59,7 +64,6 @@ internal static class Program
         // In quiet mode help takes precedence over uninstall, and uninstall over install.
         if (command.Quiet)
         {
-            try { AttachConsole(-1); } catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { }
             if (command.Help)
             {
                 Console.Out.WriteLine(SetupCommandLine.Usage);
