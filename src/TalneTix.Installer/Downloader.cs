@@ -15,14 +15,14 @@ public sealed class Downloader : IDisposable
     public Downloader(Uri baseUri, HttpMessageHandler? handler = null)
     {
         _base = ValidateBase(baseUri);
-        var socketsHandler = handler ?? new SocketsHttpHandler
+        var messageHandler = handler ?? new SocketsHttpHandler
         {
             AllowAutoRedirect = true,
             MaxAutomaticRedirections = 5,
             AutomaticDecompression = DecompressionMethods.None,
             ConnectTimeout = TimeSpan.FromSeconds(30),
         };
-        _http = new HttpClient(socketsHandler) { Timeout = Timeout.InfiniteTimeSpan };
+        _http = new HttpClient(messageHandler) { Timeout = Timeout.InfiniteTimeSpan };
         _http.DefaultRequestHeaders.UserAgent.Add(
             new ProductInfoHeaderValue("TalneTixSetup", "1.0"));
     }
@@ -58,7 +58,7 @@ public sealed class Downloader : IDisposable
                 throw new InstallerException($"다운로드 목록을 받지 못했습니다 (HTTP {(int)response.StatusCode}).", ExitCode.DownloadFailed);
             var length = response.Content.Headers.ContentLength;
             if (length is > 0 and var declared && declared > maxBytes)
-                throw new InstallerException("다운로드 목록이 너무 큽니다.", ExitCode.TimeBudgetExceeded);
+                throw new InstallerException("다운로드 목록이 너무 큽니다.", ExitCode.ManifestTooLarge);
             using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
             using var buffer = new MemoryStream();
             var chunk = new byte[80 * 1024];
@@ -67,7 +67,7 @@ public sealed class Downloader : IDisposable
             {
                 buffer.Write(chunk, 0, read);
                 if (buffer.Length > maxBytes)
-                    throw new InstallerException("다운로드 목록이 너무 큽니다.", ExitCode.TimeBudgetExceeded);
+                    throw new InstallerException("다운로드 목록이 너무 큽니다.", ExitCode.ManifestTooLarge);
             }
             return buffer.ToArray();
         }
@@ -87,7 +87,7 @@ public sealed class Downloader : IDisposable
         var url = new Uri(_base, Uri.EscapeDataString(name));
         // 크기만 맞고 내용이 다른 기존 파일은 지우고 처음부터 다시 받는다.
         if (File.Exists(destination) && new FileInfo(destination).Length == expectedSize &&
-            !string.Equals(ManifestHash(destination), expectedSha256, StringComparison.OrdinalIgnoreCase))
+            !string.Equals(FileSha256(destination), expectedSha256, StringComparison.OrdinalIgnoreCase))
             File.Delete(destination);
         Exception? last = null;
         for (var attempt = 1; attempt <= MaxAttempts; attempt++)
@@ -114,11 +114,11 @@ public sealed class Downloader : IDisposable
         var size = new FileInfo(destination).Length;
         if (size != expectedSize)
             throw new IntegrityException($"{name} 크기가 목록과 다릅니다 ({size} / {expectedSize}).");
-        if (!string.Equals(ManifestHash(destination), expectedSha256, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(FileSha256(destination), expectedSha256, StringComparison.OrdinalIgnoreCase))
             throw new IntegrityException(name + " 의 SHA256 이 목록과 다릅니다. 손상되었거나 변조된 파일이므로 설치를 중단합니다.");
     }
 
-    private static string ManifestHash(string path) => PayloadManifest.Sha256File(path);
+    private static string FileSha256(string path) => PayloadManifest.Sha256File(path);
 
     private async Task DownloadOnceAsync(Uri uri, string destination, long expectedSize,
         Action<long>? progress, CancellationToken ct)

@@ -20,5 +20,5 @@ public static class ExitCode
     /// <summary>--payload-base 도 ValidateBase 를 거치므로 명령줄 오류와 같은 값이다.</summary>
     public const int BadArguments = (int)ExitCodes.UserError;
     public const int DownloadFailed = 11;
-    public const int TimeBudgetExceeded = 12;
+    public const int ManifestTooLarge = 12;
 }
