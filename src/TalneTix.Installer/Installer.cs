@@ -138,7 +138,7 @@ public sealed class InstallEngine
         var freeBytes = _options.SimulatedFreeBytes ?? FreeBytes(root);
         if (freeBytes < requiredBytes)
             throw new InstallerException(
-                $"디스크 여유 공간이 부족합니다. 필요: {Gb(requiredBytes)}, 남은 공간: {Gb(freeBytes)}. 공간을 비운 뒤 다시 실행하세요.", 6);
+                $"디스크 여유 공간이 부족합니다. 필요: {Gb(requiredBytes)}, 남은 공간: {Gb(freeBytes)}. 공간을 비운 뒤 다시 실행하세요.", (int)ExitCodes.DiskFull);
 
         // A repair reuses the old marker, so CreatedRoot and the owned lists from the first
         // install carry forward.

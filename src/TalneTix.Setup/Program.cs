@@ -67,7 +67,7 @@ internal static class Program
             if (command.Help)
             {
                 Console.Out.WriteLine(SetupCommandLine.Usage);
-                return 0;
+                return (int)ExitCodes.Success;
             }
             return command.Uninstall ? RunQuietUninstall(command, log) : RunQuietInstall(command, log);
         }
@@ -76,7 +76,7 @@ internal static class Program
         if (command.Help)
         {
             MessageBox.Show(SetupCommandLine.Usage, "Trickster(Cookie)");
-            return 0;
+            return (int)ExitCodes.Success;
         }
 
         // The windowed help box above is shown before these settings are applied; the uninstall
@@ -111,7 +111,7 @@ internal static class Program
                       $"chunks={result.DownloadedChunks}, verified={result.VerifiedFiles})", echo: true);
             foreach (var note in result.Notes)
                 log.Write("참고: " + note, echo: true);
-            return 0;
+            return (int)ExitCodes.Success;
         }
         catch (InstallerException ex)
         {
@@ -153,7 +153,7 @@ internal static class Program
             // Self-delete is scheduled only on success; when InstallerException is thrown the
             // installer file stays.
             ScheduleSelfDelete(result);
-            return 0;
+            return (int)ExitCodes.Success;
         }
         catch (InstallerException ex)
         {
@@ -187,7 +187,7 @@ internal static class Program
             ScheduleSelfDelete(result);
             MessageBox.Show(text.ToString(), "Trickster(Cookie)",
                 MessageBoxButtons.OK, MessageBoxIcon.Information);
-            return 0;
+            return (int)ExitCodes.Success;
         }
         catch (InstallerException ex)
         {
