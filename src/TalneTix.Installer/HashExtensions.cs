@@ -1,11 +1,12 @@
+using System.Security.Cryptography;
+
 namespace TalneTix.Installer;
 
 internal static class HashExtensions
 {
     public static string HashAndCopy(Stream input, Stream output, long expectedLength)
     {
-        using var sha = System.Security.Cryptography.IncrementalHash.CreateHash(
-            System.Security.Cryptography.HashAlgorithmName.SHA256);
+        using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         var buffer = new byte[1024 * 1024];
         long total = 0;
         int read;

@@ -30,8 +30,8 @@ public static class LauncherSettingsMerger
 
     public static LauncherSettingsRecord Merge(string settingsPath, string clientDir, DateTime now)
     {
-        var record = new LauncherSettingsRecord { Path = System.IO.Path.GetFullPath(settingsPath) };
-        var directory = System.IO.Path.GetDirectoryName(record.Path)!;
+        var record = new LauncherSettingsRecord { Path = Path.GetFullPath(settingsPath) };
+        var directory = Path.GetDirectoryName(record.Path)!;
         if (!Directory.Exists(directory))
         {
             Directory.CreateDirectory(directory);
@@ -109,7 +109,7 @@ public static class LauncherSettingsMerger
         if (!record.FileExistedBefore && settings.Count == 0)
         {
             File.Delete(record.Path);
-            var directory = System.IO.Path.GetDirectoryName(record.Path)!;
+            var directory = Path.GetDirectoryName(record.Path)!;
             if (record.CreatedDirectory && !Directory.EnumerateFileSystemEntries(directory).Any())
                 Directory.Delete(directory);
             return null;
@@ -126,8 +126,8 @@ public static class LauncherSettingsMerger
             return false;
         try
         {
-            return string.Equals(Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(a)),
-                Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(b)), StringComparison.OrdinalIgnoreCase);
+            return string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(a)),
+                Path.TrimEndingDirectorySeparator(Path.GetFullPath(b)), StringComparison.OrdinalIgnoreCase);
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
         {

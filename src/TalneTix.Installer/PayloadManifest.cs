@@ -58,7 +58,7 @@ public sealed class PayloadManifest
         // must belong to a listed chunk with the same target; otherwise files could be staged and
         // then never committed.
         if (manifest == null || manifest.LauncherExecutable.Length == 0 ||
-            manifest.Chunks.Any(c => c.Name.Length == 0 || c.Name != System.IO.Path.GetFileName(c.Name) || c.Name is "." or ".." ||
+            manifest.Chunks.Any(c => c.Name.Length == 0 || c.Name != Path.GetFileName(c.Name) || c.Name is "." or ".." ||
                                      !Targets.Contains(c.Target)) ||
             manifest.Files.Any(f => !manifest.Chunks.Any(c => string.Equals(c.Name, f.Chunk, StringComparison.OrdinalIgnoreCase) && c.Target == f.Target)))
             throw new IntegrityException("다운로드 목록 형식이 올바르지 않습니다.");
