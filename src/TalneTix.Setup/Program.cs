@@ -237,7 +237,7 @@ internal sealed class SetupLog
     /// interleave.
     /// </summary>
     private readonly object _gate = new();
-    private string _path;
+    private readonly string _path;
 
     public SetupLog(string path)
     {
