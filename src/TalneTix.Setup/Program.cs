@@ -25,6 +25,12 @@ internal static class Program
     /// </summary>
     [DllImport("kernel32.dll")] private static extern bool AttachConsole(int processId);
 
+    /// <summary>Mono 등 kernel32 가 없는 곳에서는 이미 콘솔에 붙어 있으므로 그냥 지나간다.</summary>
+    private static void AttachParentConsole()
+    {
+        try { AttachConsole(-1); } catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { }
+    }
+
     [STAThread]
     static int Main(string[] args)
     {
@@ -37,7 +43,7 @@ internal static class Program
             // checked here, not /quiet.
             if (args.Any(a => a.Equals("--quiet", StringComparison.OrdinalIgnoreCase)))
             {
-                try { AttachConsole(-1); } catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { }
+                AttachParentConsole();
                 Console.Error.WriteLine(ex.Message);
             }
             else
@@ -52,7 +58,7 @@ internal static class Program
         // A quiet run joins the parent console before anything is written, because the first use
         // of Console.Out fixes where it writes.
         if (command.Quiet)
-            try { AttachConsole(-1); } catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { }
+            AttachParentConsole();
 
         // The log is opened before any mode is chosen, so every run, help included, gets its start
         // line; without --log it goes to the user's temp folder.
