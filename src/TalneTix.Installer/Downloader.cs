@@ -85,10 +85,18 @@ public sealed class Downloader : IDisposable
         string expectedSha256, Action<long>? progress, CancellationToken ct)
     {
         var url = new Uri(_base, Uri.EscapeDataString(name));
-        // 크기만 맞고 내용이 다른 기존 파일은 지우고 처음부터 다시 받는다.
-        if (File.Exists(destination) && new FileInfo(destination).Length == expectedSize &&
-            !string.Equals(FileSha256(destination), expectedSha256, StringComparison.OrdinalIgnoreCase))
+        if (File.Exists(destination) && new FileInfo(destination).Length == expectedSize)
+        {
+            // 크기와 SHA256 이 맞는 기존 파일은 한 번만 검사하고 쓴다.
+            if (string.Equals(FileSha256(destination), expectedSha256, StringComparison.OrdinalIgnoreCase))
+            {
+                ct.ThrowIfCancellationRequested();
+                progress?.Invoke(expectedSize);
+                return;
+            }
+            // 크기만 맞고 내용이 다른 기존 파일은 지우고 처음부터 다시 받는다.
             File.Delete(destination);
+        }
         Exception? last = null;
         for (var attempt = 1; attempt <= MaxAttempts; attempt++)
         {
